@@ -383,13 +383,14 @@ namespace SCCM_Integration
         public void getWSManSettings(out string username, out string password, out bool skipCAcheck, out bool skipCNcheck)
         {
 
-            // All outputs stay at their empty and false defaults; getWSManCredentialInfo is not
-            // called from here.
+            // The outputs come from the credential row kept on the console's site server.
             username = password = string.Empty;
             skipCAcheck = skipCNcheck = false;
             string errorString = string.Empty;
 
             SCCMInfo info = (SCCMInfo)GetConsoleInfo();
+
+            getWSManCredentialInfo(info.HostName, info.UserDomain + @"\" + info.UserName, new System.Net.NetworkCredential(string.Empty, info.Pwd).Password, out username, out password, out skipCAcheck, out skipCNcheck, out errorString);
 
             return;
         }
@@ -411,7 +412,7 @@ namespace SCCM_Integration
             conOptions.Authentication = AuthenticationLevel.PacketPrivacy;
             conOptions.Impersonation = ImpersonationLevel.Impersonate;
 
-            ManagementScope managementScope = new ManagementScope(@"\\10.94.146.161\root\sms\site_abh", conOptions);
+            ManagementScope managementScope = new ManagementScope(@"\\" + hostname + @"\root\sms\site_abh", conOptions);
             managementScope.Connect();
 
             ObjectQuery objectQuery = new ObjectQuery("SELECT * from SMS_Torritix_Credentials WHERE ResourceID=1");

@@ -147,5 +147,33 @@ namespace SCCM_Integration.Tests
                 Assert.Equal(Defaults.OSNames, record["OperatingSystemNameandVersion"]);
             }
         }
+
+        [Fact]
+        public void WSManSettingsComeFromSiteServerRowOne()
+        {
+            SetSettings("localhost", "true", "secret");
+            PutCredentials(@"\\localhost\root\sms\site_abh", 1, "wsman1", false);
+            PutCredentials(@"\\localhost\root\sms\site_abh", 2, "wsman2", true);
+
+            string user, password;
+            bool skipCA, skipCN;
+            new SCCM().getWSManSettings(out user, out password, out skipCA, out skipCN);
+            Assert.Equal("wsman1", user);
+            Assert.Equal("wsman1-pw", password);
+            Assert.False(skipCA);
+            Assert.True(skipCN);
+        }
+
+        [Fact]
+        public void WSManCredentialInfoWithoutRowSkipsChecks()
+        {
+            string user, password, error;
+            bool skipCA, skipCN;
+            SCCM.getWSManCredentialInfo("norows", @"LAB\ciadmin", "secret", out user, out password, out skipCA, out skipCN, out error);
+            Assert.Equal("", user);
+            Assert.Equal("", password);
+            Assert.True(skipCA);
+            Assert.True(skipCN);
+        }
     }
 }
