@@ -19,10 +19,10 @@ namespace SCCM_Integration
     {
         public const string uuid = "4a5a8885-ccfd-4f31-8183-7cdcdb2dea40";
         /// <summary>
-        /// Lazily created single instance; the null check is not locked, so two threads calling
-        /// getSCCM at the same time can each build one.
+        /// Lazily created single instance, built under S_lock.
         /// </summary>
         private static SCCM S_SCCM;
+        private static readonly object S_lock = new object();
 
         private bool m_enabled;
         private utils.ImpersonationV2 m_impersonator;
@@ -43,10 +43,13 @@ namespace SCCM_Integration
         
         public static IConsole getSCCM()
         {
-            if (S_SCCM == null)
-                S_SCCM = new SCCM();
-            
-            return S_SCCM;
+            lock (S_lock)
+            {
+                if (S_SCCM == null)
+                    S_SCCM = new SCCM();
+
+                return S_SCCM;
+            }
         }
 
         public static string getSiteCode(string hostname)
@@ -64,13 +67,16 @@ namespace SCCM_Integration
             Microsoft.Win32.RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\SMS\Identification");
             if (key != null)
             {
-                // Throws NullReferenceException when the key exists but has no "Site Code" value,
-                // because GetValue then returns null.
-                SiteCode = key.GetValue("Site Code").ToString();
+                // Empty when the key exists but has no "Site Code" value.
+                SiteCode = key.GetValue("Site Code", string.Empty).ToString();
                 utils.Logger.getLogger().Info("getSiteCode: Retrieved SiteCode - " + SiteCode);
+                key.Close();
             }
             else
                 utils.Logger.getLogger().Error("getSiteCode: Error in reading SiteCode from Site Server");
+
+            if (hostname != null)
+                baseKey.Close();
 
             // Empty string when the Identification key is missing, so callers must treat empty as
             // "not found".
@@ -91,28 +97,33 @@ namespace SCCM_Integration
                 baseKey = Microsoft.Win32.Registry.LocalMachine;
 
             // Probes four locations in order, native and then Wow6432Node for ConfigMgr10 and then
-            // ConfigMgr; the first key found wins, even when its value is missing.
+            // ConfigMgr; the first key found wins, and a missing value there gives an empty string.
             Microsoft.Win32.RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10\Setup");
             if (key != null)
-                installDir = key.GetValue("UI Installation Directory").ToString();
+                installDir = key.GetValue("UI Installation Directory", string.Empty).ToString();
             else
             {
                 key = baseKey.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr10\setup");
                 if (key != null)
-                    installDir = key.GetValue("UI Installation Directory").ToString();
+                    installDir = key.GetValue("UI Installation Directory", string.Empty).ToString();
                 else
                 {
                     key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr\Setup");
                     if (key != null)
-                        installDir = key.GetValue("UI Installation Directory").ToString();
+                        installDir = key.GetValue("UI Installation Directory", string.Empty).ToString();
                     else
                     {
                         key = baseKey.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr\setup");
                         if (key != null)
-                            installDir = key.GetValue("UI Installation Directory").ToString();
+                            installDir = key.GetValue("UI Installation Directory", string.Empty).ToString();
                     }
                 }
             }
+            if (key != null)
+                key.Close();
+            if (hostname != null)
+                baseKey.Close();
+
             // Empty string when none of the four keys exists.
             return installDir;
         }
@@ -217,8 +228,6 @@ namespace SCCM_Integration
                             , oslist
                             , out message);
 
-                // A false result from CreateNewDDR is only logged; the method still returns true
-                // below.
                 if (!result)
                     utils.Logger.getLogger().Error("SCCM.registerIDRAC(): Could not add entry to SCCM " + message);
 
@@ -227,9 +236,10 @@ namespace SCCM_Integration
                 if (GetConsoleInfo().IsPSInstalledRemotely != true) //no impersonation is needed for remote DPS
                     m_impersonator.impersonateUserUndo();
 
-                utils.Logger.getLogger().Info("SCCM.registerIDRAC(): Success.");
+                if (result)
+                    utils.Logger.getLogger().Info("SCCM.registerIDRAC(): Success.");
 
-                return true;
+                return result;
             }
             catch (Exception e)
             {
@@ -429,7 +439,11 @@ namespace SCCM_Integration
                 // A direct cast throws if the property is null or not a boolean.
                 skipCAcheck = (bool)managementObject["skipCAcheck"];
                 skipCNcheck = (bool)managementObject["skipCNcheck"];
+                managementObject.Dispose();
             }
+
+            managementObjectCollection.Dispose();
+            managementObjectSearcher.Dispose();
         }
 
     } // class SCCM

@@ -118,7 +118,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly ManagementScope m_scope;
         private readonly Dictionary<string, object> m_properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -145,16 +145,25 @@ namespace System.Management
         {
             m_scope.Put(this);
         }
-    }
 
-    public class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>
-    {
-        internal ManagementObjectCollection(IList<ManagementObject> objects) : base(objects)
+        // Nothing is held outside the process, so there is nothing to release.
+        public void Dispose()
         {
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IList<ManagementObject> objects) : base(objects)
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex S_Query = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*(?:'([^']*)'|([^\s']+)))?\s*$", RegexOptions.IgnoreCase);
 
@@ -180,6 +189,10 @@ namespace System.Management
             return new ManagementObjectCollection(m_scope.Select(o =>
                 string.Equals(o.m_className, className, StringComparison.OrdinalIgnoreCase)
                 && (property == null || string.Equals(Convert.ToString(o[property]), value, StringComparison.OrdinalIgnoreCase))));
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
