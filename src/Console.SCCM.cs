@@ -139,7 +139,7 @@ namespace SCCM_Integration
             // register in a background thread
             Thread t = new Thread(delegate()
             {
-                bool result = registerIDRAC(idrac, true);
+                registerIDRAC(idrac, true);
             });
 
             // Foreground thread, so a registration still running keeps the process alive until it
@@ -158,7 +158,7 @@ namespace SCCM_Integration
             // register in a background thread
             Thread t = new Thread(delegate()
             {
-                bool result = registerIDRAC(idrac, false);
+                registerIDRAC(idrac, false);
             });
 
             t.Start();
@@ -174,8 +174,6 @@ namespace SCCM_Integration
             // The app domain is created before the enabled check, so it is also created when the
             // method returns early.
             assemblyLoader.CreateAppDomain(null);
-
-            string userID = string.Empty;
 
             if (!m_enabled)
             {
@@ -307,7 +305,6 @@ namespace SCCM_Integration
             }
             catch (Exception e)
             {
-                e.ToString();
                 Logger.getLogger().Error("SCCM.consoleEnabled(): " + e.ToString());
                 m_impersonator.impersonateUserUndo();
                 return result;
