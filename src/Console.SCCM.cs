@@ -213,7 +213,7 @@ namespace SCCM_Integration
 
                 // Reads the registry again here; each GetConsoleInfo call builds a new SCCMInfo
                 // from the current values.
-                SCCMInfo myInfo = (SCCMInfo)GetConsoleInfo();
+                ConsoleInfo myInfo = GetConsoleInfo();
 
                 bool result = SCCMProxy.CreateNewDDR(name
                             , myInfo.HostName
@@ -256,7 +256,7 @@ namespace SCCM_Integration
             utils.RegistryRef reg = RegistryRef.getRegistryRef();
             // The stored password is turned into a SecureString on every call, and reg.CIPassword
             // must not be null.
-            SCCMInfo info = new SCCMInfo(reg.SiteServerHostName, reg.CIUserID, reg.CIDomain, DLC.ConfigUtility.Common.SecureStringHelper.GetSecureString((reg.CIPassword.ToCharArray())), reg.RPSI);
+            SCCMInfo info = new SCCMInfo(reg.SiteServerHostName, reg.CIUserID, reg.CIDomain, DLC.ConfigUtility.Common.SecureStringHelper.GetSecureString(reg.CIPassword.ToCharArray()), reg.RPSI);
             return info;
         }
 
@@ -395,7 +395,7 @@ namespace SCCM_Integration
             skipCAcheck = skipCNcheck = false;
             string errorString = string.Empty;
 
-            SCCMInfo info = (SCCMInfo)GetConsoleInfo();
+            ConsoleInfo info = GetConsoleInfo();
 
             getWSManCredentialInfo(info.HostName, info.UserDomain + @"\" + info.UserName, new System.Net.NetworkCredential(string.Empty, info.Pwd).Password, out username, out password, out skipCAcheck, out skipCNcheck, out errorString);
 
