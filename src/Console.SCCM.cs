@@ -351,11 +351,10 @@ namespace SCCM_Integration
                     }
                 }
 
-                string temp1, temp3;
+                string tempUserName, tempUserPIN;
 
-                // Only temp1 and temp3 are used; the console host and password are passed but
-                // ignored by getTempCredentialInfo.
-                SCCM.getTempCredentialInfo(sccmHostname, sccmDomain + @"\" + sccmUserName, sccmPasswd, out temp1, out temp3, out error);
+                // The console host and password are passed but ignored by getTempCredentialInfo.
+                SCCM.getTempCredentialInfo(sccmHostname, sccmDomain + @"\" + sccmUserName, sccmPasswd, out tempUserName, out tempUserPIN, out error);
 
                 if( !String.IsNullOrEmpty(error) )
                 {
@@ -366,8 +365,8 @@ namespace SCCM_Integration
                     Logger.getLogger().Info("SCCM.getCredentials(): Successful.");
                 }
 
-                userName = temp1;
-                password = temp3;
+                userName = tempUserName;
+                password = tempUserPIN;
 
                 // Undo runs even when no impersonation happened; on an exception this line is
                 // skipped.
